@@ -53,15 +53,12 @@ namespace MeioFioDNIT.Tests
         }
 
         [Fact]
-        public void ProxyThereWithoutTemplateLeavesTheRoutinesUnset()
+        public void ProxyThereWithoutTemplateIsLoaded()
         {
             Assert.Equal(0, Run("Draw").ExitCode);
             File.Delete(_templatePath);
 
-            (int exitCode, _, string errors) = Run("Draw");
-
-            Assert.NotEqual(0, exitCode);
-            Assert.Contains("System.NullReferenceException", errors);
+            Assert.Equal("Draw: " + Filled + "\n", Run("Draw").Output);
         }
 
         [Fact]

@@ -31,6 +31,7 @@ namespace Subassembly
             {
                 if (!File.Exists(templatePath))
                 {
+                    InitializeMethods(proxyDllPath);
                     return;
                 }
 
